@@ -194,6 +194,7 @@ namespace CalmeNix.Tests
         public void Dispose()
         {
             listener.Close();
+            Directory.Delete(Root, true);
         }
 
         private void ServeRequests()
