@@ -51,14 +51,14 @@ namespace CalmeNix
                     TryKillCurrentLauncherWindow(instruction.ParentProcessId);
                 }
 
-                if (instruction.IsDataUpdateRequired)
-                {
-                    await ExecuteDataUpdateAsync(instruction);
-                }
-
                 if (instruction.IsAppUpdateRequired)
                 {
                     await ExecuteAppUpdateAsync(instruction);
+                }
+
+                if (instruction.IsDataUpdateRequired)
+                {
+                    await ExecuteDataUpdateAsync(instruction);
                 }
 
                 ClearFailureState(instruction);
@@ -225,7 +225,8 @@ namespace CalmeNix
                 }
 
                 ZipFile.ExtractToDirectory(zipPath, extractPath);
-                PrepareInstallDirectoryForFullReplace(instruction, UpdaterLocale.Text("完整数据包", "full data package"));
+                WaitForProcessExit(instruction.ParentProcessId, 15000);
+                EnsureNoProcessesLockingAppRoot(instruction.AppRootPath, Process.GetCurrentProcess().MainModule?.FileName);
                 CopyDirectory(
                     extractPath,
                     instruction.AppRootPath,

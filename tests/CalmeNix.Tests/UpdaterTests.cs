@@ -92,7 +92,7 @@ namespace CalmeNix.Tests
         [Fact]
         public void DataPackageOverTheThresholdIsReplacedByTheFullZip()
         {
-            File.WriteAllText(harness.AppPath("stray/old.txt"), "stray");
+            File.WriteAllText(harness.AppPath("Main.exe"), "v1");
             var manifest = new JObject
             {
                 ["base_url"] = harness.BaseUrl + "/files",
@@ -117,13 +117,13 @@ namespace CalmeNix.Tests
 
             Assert.Equal("a", File.ReadAllText(harness.AppPath("a.txt")));
             Assert.Equal("b", File.ReadAllText(harness.AppPath("b/b.txt")));
-            Assert.False(Directory.Exists(Path.Combine(harness.AppRoot, "stray")));
+            Assert.Equal("v1", File.ReadAllText(harness.AppPath("Main.exe")));
             Assert.Equal(new[] { "manifest.json", "data.zip" }, harness.Requests);
             Assert.Equal("8", (string)UpdaterHarness.State()["data_version"]);
         }
 
         [Fact]
-        public void AppPackageReplacesTheInstallFolderAndClearsTheLastFailure()
+        public void AppPackageReplacesTheInstallFolderBeforeTheDataAndClearsTheLastFailure()
         {
             File.WriteAllText(UpdaterHarness.StatePath, "{ \"last_failed_app_version\": \"1.9\", \"last_failed_app_update_time\": \"2026-01-01 00:00:00\" }");
             File.WriteAllText(harness.AppPath("old.dll"), "old");
@@ -136,14 +136,24 @@ namespace CalmeNix.Tests
                     ["version"] = "2.0",
                     ["download_url"] = harness.BaseUrl + "/app.zip",
                     ["sha256"] = harness.ServeZip("app.zip", "Main.exe", "v2", "lib/x.dll", "x")
+                },
+                ["data_package"] = new JObject
+                {
+                    ["manifest_url"] = harness.BaseUrl + "/manifest.json",
+                    ["manifest_sha256"] = harness.Serve("manifest.json", new JObject
+                    {
+                        ["base_url"] = harness.BaseUrl,
+                        ["files"] = new JArray(new JObject { ["path"] = "data/d.txt", ["sha256"] = harness.Serve("data/d.txt", "d") })
+                    }.ToString())
                 }
             };
 
-            harness.Run(payload, appUpdate: true);
+            harness.Run(payload, appUpdate: true, dataUpdate: true);
 
             Assert.True(running.HasExited);
             Assert.Equal(new[] { "Main.exe" }, Array.ConvertAll(Directory.GetFiles(harness.AppRoot), Path.GetFileName));
             Assert.Equal("x", File.ReadAllText(harness.AppPath("lib/x.dll")));
+            Assert.Equal("d", File.ReadAllText(harness.AppPath("data/d.txt")));
             var state = UpdaterHarness.State();
             Assert.Equal(string.Empty, (string)state["last_failed_app_version"]);
             Assert.Equal(string.Empty, (string)state["last_failed_app_update_time"]);
