@@ -884,7 +884,7 @@ namespace CalmeNix
                          "if errorlevel 1 (\n" +
                          "  if %retry% LSS 10 goto retry\n" +
                          ")\n" +
-                         "if exist \"" + mainExecutablePath + "\" start \"\" \"" + mainExecutablePath + "\" --skip-startup-update\n" +
+                         "if exist \"" + mainExecutablePath + "\" start \"\" \"" + mainExecutablePath + "\" " + SkipStartupUpdateArgument + "\n" +
                          "del /f /q \"" + newUpdaterPath + "\" >nul 2>nul\n" +
                          "del /f /q \"%~f0\" >nul 2>nul";
             File.WriteAllText(scriptPath, script, Encoding.Default);
