@@ -371,7 +371,7 @@ namespace CalmeNix
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
-            var request = (HttpWebRequest)WebRequest.Create(url);
+            var request = WebRequest.Create(url);
             using (var response = await request.GetResponseAsync())
             using (var stream = response.GetResponseStream())
             using (var fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -491,8 +491,7 @@ namespace CalmeNix
 
             var normalizedAppRoot = NormalizeDirectoryPath(appRootPath);
             var currentPid = Process.GetCurrentProcess().Id;
-            var processes = Process.GetProcesses();
-            foreach (var process in processes)
+            foreach (var process in Process.GetProcesses())
             {
                 try
                 {
