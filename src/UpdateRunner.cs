@@ -48,7 +48,7 @@ namespace CalmeNix
 
                 if (instruction.ParentProcessId > 0)
                 {
-                    TryKillCurrentLauncherWindow(instruction.ParentProcessId);
+                    TryCloseLauncherWindow(instruction.ParentProcessId);
                 }
 
                 if (instruction.IsAppUpdateRequired)
@@ -950,7 +950,7 @@ namespace CalmeNix
             return instruction != null && !instruction.IsAppForceUpdate && !instruction.IsDataForceUpdate;
         }
 
-        private static void TryKillCurrentLauncherWindow(int processId)
+        private static void TryCloseLauncherWindow(int processId)
         {
             try
             {
